@@ -14,12 +14,14 @@ namespace ValteMex.Net.ApplicationImprovementProgramLibrary.Tests
             Settings.LastSendTime = time;
             Settings.DoNotSendTill = time.AddDays(1);
             Settings.LastFileSizeCheck = time.AddDays(2);
+            Settings.LastSendResult = SendResultEnum.Failure;
 
             Assert.False(Settings.CollectionEnabled);
             Assert.Equal(TimeSpan.FromDays(3), Settings.SendFrequency);
             Assert.Equal(time, Settings.LastSendTime);
             Assert.Equal(time.AddDays(1), Settings.DoNotSendTill);
             Assert.Equal(time.AddDays(2), Settings.LastFileSizeCheck);
+            Assert.Equal(SendResultEnum.Failure, Settings.LastSendResult);
 
             Settings.CollectionEnabled = true;
             Settings.SendFrequency = TimeSpan.FromHours(6);
@@ -33,6 +35,7 @@ namespace ValteMex.Net.ApplicationImprovementProgramLibrary.Tests
             Assert.True(Settings.CollectionEnabled);
             Assert.Equal(TimeSpan.FromDays(14), Settings.SendFrequency);
             Assert.Equal(DateTime.MinValue, Settings.LastSendTime);
+            Assert.Equal(SendResultEnum.Success, Settings.LastSendResult);
             Assert.Equal(104857600, Settings.MaxFileSize);
             Assert.Equal("https://telemetry.example/ApplicationImprovementProgram/default.ashx", Settings.UploadURL);
             Assert.Equal("https://telemetry.example/ApplicationImprovementProgram/Test.ashx", Settings.TestURL);

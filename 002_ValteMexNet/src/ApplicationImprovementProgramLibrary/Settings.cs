@@ -26,8 +26,7 @@ namespace ValteMex.Net.ApplicationImprovementProgramLibrary
         MaxFileSize,
     }
     /// <summary>
-    /// Stored as the member name, and the getter parses it back through int.TryParse, so a stored
-    /// name does not parse and reads as NotSet.
+    /// Stored as the member's number, which the getter parses back through int.TryParse.
     /// </summary>
     public enum SendResultEnum
     {
@@ -494,7 +493,7 @@ namespace ValteMex.Net.ApplicationImprovementProgramLibrary
                     {
                         if (key == null)
                             return;
-                        key.SetValue(SettingNames.LastSendResult.ToString(), value.ToString());
+                        key.SetValue(SettingNames.LastSendResult.ToString(), ((int)value).ToString());
                         key.Close();
                     }
                 }
