@@ -67,7 +67,8 @@ namespace ValteMex.Net.ApplicationImprovementProgramLibrary.Tests
         {
             StatStorage.WriteFromService("Service", "Started");
 
-            Assert.Equal(new[] { "Service", "Started" }, new[] { Fields(File.ReadAllLines(ServiceLog)[0])[1], Fields(File.ReadAllLines(ServiceLog)[0])[2] });
+            string[] line = Fields(File.ReadAllLines(ServiceLog)[0]);
+            Assert.Equal(new[] { "Service", "Started" }, new[] { line[1], line[2] });
             Assert.False(StatStorage.LogFileExists());
         }
 
