@@ -198,16 +198,17 @@ namespace CustomTFTPUninstaller
                     string uninstallString = Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\ValteMex TFTP Server", "UninstallString", string.Empty) as string;
                     if (!string.IsNullOrEmpty(uninstallString))
                     {
-                        // Everything before the first space is treated as the executable and the
-                        // remainder as its arguments. A string with no space yields an empty
-                        // executable, so nothing is launched.
-                        int slashIndex = uninstallString.IndexOf(" ");
+                        // The executable ends at its closing quote when the string starts with one,
+                        // else after ".exe", else at the first space; the remainder is its
+                        // arguments. A string with no arguments launches nothing.
+                        int exeIndex = uninstallString.IndexOf(".exe", StringComparison.OrdinalIgnoreCase);
+                        int slashIndex = uninstallString.StartsWith("\"") ? uninstallString.IndexOf('"', 1) + 1 : (exeIndex >= 0 ? exeIndex + 4 : uninstallString.IndexOf(" "));
                         string executable = string.Empty;
                         string arguments = string.Empty;
                         if (slashIndex >= 0 && uninstallString.Length > slashIndex)
                         {
-                            executable = uninstallString.Substring(0, slashIndex);
-                            arguments = uninstallString.Substring(slashIndex + 1);
+                            executable = uninstallString.Substring(0, slashIndex).Trim('"');
+                            arguments = uninstallString.Substring(slashIndex).Trim();
                         }
 
                         if (!string.IsNullOrEmpty(executable) && !string.IsNullOrEmpty(arguments))
@@ -272,31 +273,32 @@ namespace CustomTFTPUninstaller
 
             try
             {
-                Process process = new Process() { StartInfo = new ProcessStartInfo(fullname, args) };
-
-                if (!showUI)
+                using (Process process = new Process() { StartInfo = new ProcessStartInfo(fullname, args) })
                 {
-                    process.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
-                }
-
-                // On major version 6 and later, the "runas" verb asks for elevation. Any failure
-                // to start, including a refused prompt, lands in the catch and returns -1.
-                if (Environment.OSVersion.Version.Major >= 6)
-                {
-                    process.StartInfo.Verb = "runas";
-                }
-
-                if (process.Start())
-                {
-                    if (wait)
+                    if (!showUI)
                     {
-                        process.WaitForExit();
+                        process.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
                     }
-                }
 
-                // ExitCode is read even when not waiting; for a process still running this throws
-                // and the result is -1. The callers here ignore the return value.
-                returnCode = process.ExitCode;
+                    // On major version 6 and later, the "runas" verb asks for elevation. Any failure
+                    // to start, including a refused prompt, lands in the catch and returns -1.
+                    if (Environment.OSVersion.Version.Major >= 6)
+                    {
+                        process.StartInfo.Verb = "runas";
+                    }
+
+                    if (process.Start())
+                    {
+                        if (wait)
+                        {
+                            process.WaitForExit();
+                        }
+                    }
+
+                    // ExitCode is read even when not waiting; for a process still running this throws
+                    // and the result is -1. The callers here ignore the return value.
+                    returnCode = process.ExitCode;
+                }
             }
             catch
             {

@@ -477,8 +477,8 @@ namespace ValteMex.Net.ApplicationImprovementProgramLibrary
 
             try
             {
-                copy = Path.GetTempFileName();
                 _mtx.WaitOne();
+                copy = Path.GetTempFileName();
 
                 // first, transfer any logs from the service over...
                 string serviceLog = GetLogFileAbsolutePathForService();
