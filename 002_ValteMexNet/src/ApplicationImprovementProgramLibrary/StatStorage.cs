@@ -222,9 +222,6 @@ namespace ValteMex.Net.ApplicationImprovementProgramLibrary
             if (CheckMicroToolName(appName) == false)
                 return;
 
-            // The OA date is computed and discarded; the line carries only the "O" text.
-            DateTime oa = DateTime.Now;
-            oa.ToOADate();
             string now = DateTime.Now.ToString("O");
             WriteLineToFileForService(string.Format("{0}\t{1}\t{2}\t-loc:{3}\r\n", now, appName, evnt, CountryCode));
         }
@@ -263,8 +260,6 @@ namespace ValteMex.Net.ApplicationImprovementProgramLibrary
             if (CheckMicroToolName(appName) == false)
                 return;
 
-            DateTime oa = DateTime.Now;
-            oa.ToOADate();
             string now = DateTime.Now.ToString("O");
             WriteLineToFile(string.Format("{0}\t{1}\t{2}\t-loc:{3}\r\n", now, appName, evnt, CountryCode));
         }
@@ -281,8 +276,6 @@ namespace ValteMex.Net.ApplicationImprovementProgramLibrary
             if (CheckMicroToolName(appName) == false)
                 return;
 
-            DateTime oa = DateTime.Now;
-            oa.ToOADate();
             string now = DateTime.Now.ToString("O");
             WriteLineToFile(string.Format("{0}\t{1}\t{2}\t{3}\t-loc:{4}\r\n", now, appName, evnt, Convert.ToString(value, CultureInfo.InvariantCulture), CountryCode));
         }
