@@ -202,13 +202,13 @@ namespace CustomTFTPUninstaller
                         // else after ".exe", else at the first space; the remainder is its
                         // arguments. A string with no arguments launches nothing.
                         int exeIndex = uninstallString.IndexOf(".exe", StringComparison.OrdinalIgnoreCase);
-                        int slashIndex = uninstallString.StartsWith("\"") ? uninstallString.IndexOf('"', 1) + 1 : (exeIndex >= 0 ? exeIndex + 4 : uninstallString.IndexOf(" "));
+                        int splitIndex = uninstallString.StartsWith("\"") ? uninstallString.IndexOf('"', 1) + 1 : (exeIndex >= 0 ? exeIndex + 4 : uninstallString.IndexOf(" "));
                         string executable = string.Empty;
                         string arguments = string.Empty;
-                        if (slashIndex >= 0 && uninstallString.Length > slashIndex)
+                        if (splitIndex >= 0 && uninstallString.Length > splitIndex)
                         {
-                            executable = uninstallString.Substring(0, slashIndex).Trim('"');
-                            arguments = uninstallString.Substring(slashIndex).Trim();
+                            executable = uninstallString.Substring(0, splitIndex).Trim('"');
+                            arguments = uninstallString.Substring(splitIndex).Trim();
                         }
 
                         if (!string.IsNullOrEmpty(executable) && !string.IsNullOrEmpty(arguments))
@@ -226,13 +226,13 @@ namespace CustomTFTPUninstaller
         {
             try
             {
-                ServiceController AdminModeService = new ServiceController(name);
+                ServiceController service = new ServiceController(name);
                 // A service already stopped or stopping is left alone. WaitForStatus has no
                 // timeout, so this call can block for as long as the service takes to stop.
-                if (AdminModeService.Status != ServiceControllerStatus.Stopped && AdminModeService.Status != ServiceControllerStatus.StopPending)
+                if (service.Status != ServiceControllerStatus.Stopped && service.Status != ServiceControllerStatus.StopPending)
                 {
-                    AdminModeService.Stop();
-                    AdminModeService.WaitForStatus(ServiceControllerStatus.Stopped);
+                    service.Stop();
+                    service.WaitForStatus(ServiceControllerStatus.Stopped);
                 }
             }
             catch
